@@ -2,7 +2,7 @@ using System;
 
 namespace IndustrialGoldSafe.Core
 {
-    public enum SafeMode : byte { Locked=0, Active=1, Open=2, Jammed=3, Decoding=4 }
+    public enum SafeMode : byte { Locked=0, Active=1, Open=2, Jammed=3, Decoding=4, Failed, Expired }
     public static class QteMath
     {
         public static bool IsFinite(double n) => !double.IsNaN(n) && !double.IsInfinity(n);

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 
 namespace IndustrialGoldSafe.Core {
-    public enum SafeMode : byte { Closed, Active, Open, Jammed, Decoding }
-
     /// <summary>
     /// Server-side state machine for every safe in one level; callers get copies, and only this
     /// class changes the live snapshots.
@@ -52,7 +50,7 @@ namespace IndustrialGoldSafe.Core {
             SafeSnapshot snapshot = new SafeSnapshot {
                 SafeId = id,
                 LevelNonce = LevelNonce,
-                Mode = SafeMode.Closed,
+                Mode = SafeMode.Locked,
                 RequiredSteps = requiredSteps,
                 JamChancePerFailure = options.JamChancePerFailure,
                 EdgeToleranceSeconds = options.EdgeToleranceSeconds,
@@ -77,7 +75,7 @@ namespace IndustrialGoldSafe.Core {
         public bool Start(ulong id, ulong client, double now, bool eligible) {
             SafeSnapshot state;
             if (!eligible || !QteMath.IsFinite(now) || !states.TryGetValue(id, out state) ||
-                state.Mode != SafeMode.Closed) return false;
+                state.Mode != SafeMode.Locked) return false;
             // One client may operate only one active safe at a time.
             foreach (SafeSnapshot other in states.Values) {
                 if (other.Mode == SafeMode.Active && other.OperatorClientId == client) return false;
@@ -134,7 +132,7 @@ namespace IndustrialGoldSafe.Core {
             SafeSnapshot s;
             return token != ulong.MaxValue && decoderObjectId != ulong.MaxValue && !usedDecoders.Contains(decoderObjectId) &&
                 states.TryGetValue(id, out s) && s.Revision == expectedRevision &&
-                (s.Mode == SafeMode.Closed || s.Mode == SafeMode.Jammed);
+                (s.Mode == SafeMode.Locked || s.Mode == SafeMode.Jammed);
         }
         public bool StartDecoder(ulong id, ulong client, ulong decoderObjectId, int expectedRevision, double now) {
             // Validation runs before anything changes, so a refused request never marks the
@@ -215,7 +213,7 @@ namespace IndustrialGoldSafe.Core {
             bool jams = options.JamChancePerFailure >= 1.0 || options.JamChancePerFailure > 0 && failureRoll() < options.JamChancePerFailure;
             // The failure count saturates instead of overflowing.
             if (s.Failures < Int32.MaxValue) s.Failures++;
-            s.Step = 0; s.OperatorClientId = ulong.MaxValue; s.Mode = jams ? SafeMode.Jammed : SafeMode.Closed; ++s.Revision;
+            s.Step = 0; s.OperatorClientId = ulong.MaxValue; s.Mode = jams ? SafeMode.Jammed : SafeMode.Locked; ++s.Revision;
         }
     }
 }
