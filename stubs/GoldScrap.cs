@@ -38,7 +38,9 @@ public sealed class GoldScrapPlugin : BaseUnityPlugin
 
     static ItemData Create(string folder, int minimum, int maximum, float weight)
     {
+        // The mod's prefabs come active, so what is made from them is too.
         GameObject prefab = NetworkPrefabs.CreateNetworkPrefab("GoldScrap." + folder);
+        prefab.SetActive(true);
         prefab.layer = LayerMask.NameToLayer("Props");
         prefab.AddComponent<BoxCollider>().size = new Vector3(.3f, .2f, .3f);
         Item item = ScriptableObject.CreateInstance<Item>();

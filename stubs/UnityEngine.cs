@@ -245,7 +245,8 @@ namespace UnityEngine
         public string tag { get; set; }
         public Scene scene => new Scene(!Root.asset);
         internal GameObject Root => transform.parentTransform == null ? this : transform.parentTransform.gameObject.Root;
-        internal bool activeInHierarchy => activeSelf && (transform.parentTransform == null || transform.parentTransform.gameObject.activeInHierarchy);
+        // Prefabs and bundle assets belong to no scene, so they never count as active.
+        internal bool activeInHierarchy => activeSelf && (transform.parentTransform == null ? !asset : transform.parentTransform.gameObject.activeInHierarchy);
 
         public T AddComponent<T>() where T : Component
         {
