@@ -51,6 +51,8 @@ namespace IndustrialGoldSafe.Tests
 
         internal static bool Patched(System.Reflection.MethodBase method) => HarmonyLib.Harmony.GetPatchInfo(method)?.Owners.Contains(Runtime.SafePlugin.Guid) == true;
 
-        internal static bool Logged(string text) => BepInEx.Logging.Logger.Lines.Any(line => line.Contains(text));
+        internal static bool Logged(string text) => Count(text) > 0;
+
+        internal static int Count(string text) => BepInEx.Logging.Logger.Lines.Count(line => line.Contains(text));
     }
 }
