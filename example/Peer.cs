@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Reflection.Metadata;
+using System.Reflection.PortableExecutable;
 using System.Runtime.ExceptionServices;
 using System.Runtime.Loader;
 
@@ -23,7 +25,28 @@ namespace Example
         {
             HashSet<string> own = new HashSet<string> { "Stubs", "IndustrialGoldSafe", "Example" };
             foreach (Assembly assembly in alsoOwn) own.Add(assembly.GetName().Name);
-            context = new Context(own, pluginFolder);
+            context = new Context(own, OwnPlugin(pluginFolder));
+        }
+
+        // Harmony finds a patch method again by its module's version id, so each peer's copy of the
+        // plug-in gets an id of its own, in a folder of its own with the bundles beside it.
+        static string OwnPlugin(string pluginFolder)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "IndustrialGoldSafe.Peers", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            foreach (string bundle in Directory.GetFiles(pluginFolder, "industrialgold*_assets")) File.Copy(bundle, Path.Combine(folder, Path.GetFileName(bundle)));
+            byte[] image = File.ReadAllBytes(Path.Combine(pluginFolder, "IndustrialGoldSafe.dll"));
+            byte[] version;
+            using (PEReader pe = new PEReader(new MemoryStream(image)))
+            {
+                MetadataReader metadata = pe.GetMetadataReader();
+                version = metadata.GetGuid(metadata.GetModuleDefinition().Mvid).ToByteArray();
+            }
+            byte[] fresh = Guid.NewGuid().ToByteArray();
+            for (int at = 0; at + version.Length <= image.Length; at++)
+                if (image.AsSpan(at, version.Length).SequenceEqual(version)) fresh.CopyTo(image, at);
+            File.WriteAllBytes(Path.Combine(folder, "IndustrialGoldSafe.dll"), image);
+            return folder;
         }
 
         /// <summary>Runs a static method of this peer's copy of the type.</summary>

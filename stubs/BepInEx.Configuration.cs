@@ -36,14 +36,6 @@ namespace BepInEx.Configuration
             return entry;
         }
 
-        /// <summary>Host side: reads the file again, as a config manager does after it was edited.</summary>
-        public void Reload()
-        {
-            Read();
-            foreach (ConfigEntryBase entry in entries)
-                if (stored.TryGetValue(entry.Section + "\n" + entry.Key, out string text)) entry.SetText(text);
-        }
-
         void Read()
         {
             stored.Clear();

@@ -237,7 +237,6 @@ namespace GameNetcodeStuff
         public bool isHoldingObject, twoHanded, twoHandedAnimation, activatingItem;
         public Sprite grabItemIcon;
         public Vector2 moveInputVector;
-        public float movementSpeed = 4.6f;
         /// <summary>Host side: what the crouch and jump inputs did.</summary>
         public bool isCrouching, isJumping;
         Vector3 walkForce;
@@ -251,7 +250,7 @@ namespace GameNetcodeStuff
             Keyboard keyboard = Keyboard.current;
             moveInputVector = new Vector2(Axis(keyboard, "d", "a"), Axis(keyboard, "w", "s"));
             // Momentum eases towards the input, so clearing walkForce stops the player at once.
-            Vector3 target = transform.rotation * new Vector3(moveInputVector.x, 0, moveInputVector.y) * movementSpeed;
+            Vector3 target = transform.rotation * new Vector3(moveInputVector.x, 0, moveInputVector.y) * 4.6f;
             walkForce = walkForce + (target - walkForce) * .5f;
             transform.position = transform.position + walkForce * Time.deltaTime;
             PlayerLookInput();

@@ -155,10 +155,7 @@ namespace UnityEngine
 
     public sealed class Sprite : Object
     {
-        /// <summary>Host side: the texture the sprite shows.</summary>
-        public Texture2D texture { get; private set; }
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { texture = texture, name = texture.name };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { name = texture.name };
     }
 
     public sealed class AudioClip : Object
@@ -202,19 +199,13 @@ namespace UnityEngine
         public float spread { get; set; }
         public AudioClip clip { get; set; }
         public float time { get; set; }
-        /// <summary>Host side: whether the source is sounding now.</summary>
-        public bool isPlaying { get; private set; }
 
         public void PlayOneShot(AudioClip clip, float volumeScale) => played.Add((clip.name, volume * volumeScale, transform.position));
         public void PlayDelayed(float delay) => Play();
+        public void Play() => played.Add((clip.name, volume, transform.position));
 
-        public void Play()
-        {
-            isPlaying = true;
-            played.Add((clip.name, volume, transform.position));
-        }
-
-        public void Stop() => isPlaying = false;
+        // Nothing sounds on after a play here, so there is nothing to stop.
+        public void Stop() { }
     }
 
     public static class Screen

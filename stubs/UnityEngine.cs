@@ -103,11 +103,6 @@ namespace UnityEngine
         {
             return System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
         }
-
-        public override string ToString()
-        {
-            return name + " (" + GetType().Name + ")";
-        }
     }
 
     public class ScriptableObject : Object
@@ -406,8 +401,6 @@ namespace UnityEngine
             set { localRot = parentTransform == null ? value : Quaternion.Multiply(Quaternion.Inverse(parentTransform.rotation), value); }
         }
 
-        /// <summary>Host side: the parent, as the game part walks hierarchies.</summary>
-        public Transform parent => parentTransform;
         public Vector3 forward => rotation * Vector3.forward;
         internal Vector3 lossyScale => parentTransform == null ? scale : Vector3.Scale(parentTransform.lossyScale, scale);
 

@@ -12,7 +12,6 @@ namespace IndustrialGoldSafe.Tests
     /// <summary>Job 9: a joined client, its commands, what the host sends it, and the messages it refuses.</summary>
     public class ClientTests
     {
-        const int Seed = 4600;
         // Client side: how often each reward value was raised, and the last state event received.
         static readonly Dictionary<ulong, int> raised = new Dictionary<ulong, int>();
         static KeyValuePair<string, byte[]> lastState;
@@ -21,7 +20,7 @@ namespace IndustrialGoldSafe.Tests
         {
             Fresh.Start("[2.开锁]", "JamChancePercent = 0");
             Peer client = Game.AddClient(Fresh.Folder(), typeof(ClientTests).Assembly);
-            Game.Land(Seed, "B");
+            Game.Land(Fresh.Seed, "B");
             Assert.True(Game.StepUntil(() => Game.Safes().Length == 3, 10));
             Game.Steps(.5);
             return client;
@@ -38,7 +37,7 @@ namespace IndustrialGoldSafe.Tests
             Assert.Equal(RoundManager.Instance.totalScrapValueInLevel, (float)client.Call(typeof(ClientTests).FullName, nameof(Total)));
             int handshakes = Fresh.Count("Safe client handshake accepted; client=1.");
             Game.ReturnToShip();
-            Game.Land(Seed + 1, "B");
+            Game.Land(Fresh.Seed + 1, "B");
             Game.Steps(3);
             Assert.Equal(handshakes + 1, Fresh.Count("Safe client handshake accepted; client=1."));
             Assert.False((bool)client.Call(typeof(ClientTests).FullName, nameof(Knows), id));

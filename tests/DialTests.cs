@@ -12,15 +12,10 @@ namespace IndustrialGoldSafe.Tests
     /// <summary>Job 5, unlocking with the dial and the operator's lock, and job 6, cancelling with Escape.</summary>
     public class DialTests
     {
-        const int Seed = 4600;
-
-        // In the peer: a landed level and the local player at a safe, its dial running.
+        // In the peer: the local player at the nearest safe, its dial running.
         static ulong StartAttempt(params string[] config)
         {
-            Fresh.Start(config);
-            Game.Land(Seed, "B");
-            Assert.True(Game.StepUntil(() => Game.Safes().Length > 0, 10));
-            NetworkObject safe = Game.Safes().OrderBy(s => Vector3.Distance(s.transform.position, Game.Local.transform.position)).First();
+            NetworkObject safe = Fresh.Land(config)[0];
             Assert.True(Game.Interact(safe));
             Assert.Equal(SafeMode.Active, Game.State(safe.NetworkObjectId).Mode);
             return safe.NetworkObjectId;

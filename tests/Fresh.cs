@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Linq;
 using Example;
+using Unity.Netcode;
+using UnityEngine;
 using Xunit;
 
 // The plug-in keeps process-wide state, so cases run one at a time, each in a game of its own.
@@ -15,6 +17,9 @@ namespace IndustrialGoldSafe.Tests
     /// </summary>
     static class Fresh
     {
+        // A risk level B moon whose seed gives three safes, as in the example.
+        internal const int Seed = 4600;
+
         internal static void Run(Type type, string body, params object[] args) => Play(new Peer(type.Assembly), type, body, args);
 
         /// <summary>As Run, with the mod loader finding the plug-in in its own folder.</summary>
@@ -47,6 +52,16 @@ namespace IndustrialGoldSafe.Tests
             File.WriteAllLines(Path.Combine(folder, "IndustrialGoldSafe.cfg"), config);
             Game.Start(folder);
             return folder;
+        }
+
+        /// <summary>In the peer: the game started on the config, landed on the tests' moon; its safes, nearest first.</summary>
+        internal static NetworkObject[] Land(params string[] config)
+        {
+            Start(config);
+            Game.Land(Seed, "B");
+            Assert.True(Game.StepUntil(() => Game.Safes().Length > 0, 10));
+            Game.Steps(.2);
+            return Game.Safes().OrderBy(safe => Vector3.Distance(safe.transform.position, Game.Local.transform.position)).ToArray();
         }
 
         internal static bool Patched(System.Reflection.MethodBase method) => HarmonyLib.Harmony.GetPatchInfo(method)?.Owners.Contains(Runtime.SafePlugin.Guid) == true;

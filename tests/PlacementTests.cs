@@ -11,8 +11,6 @@ namespace IndustrialGoldSafe.Tests
     /// <summary>Job 3, safes placed when a level loads, and job 4, the entrance test placement.</summary>
     public class PlacementTests
     {
-        const int Seed = 4600;
-
         static Vector3 Entrance => RoundManager.FindMainEntranceScript(false).entrancePoint.position;
 
         [Fact]
@@ -21,7 +19,7 @@ namespace IndustrialGoldSafe.Tests
         static void Placement()
         {
             Fresh.Start("[1.刷新]", "MaxSafes = 3", "Risk_A_MaximumExtras = 10", "Risk_A_ExtraChancePercent = 100");
-            Game.Land(Seed, "A");
+            Game.Land(Fresh.Seed, "A");
             Assert.True(Game.StepUntil(() => Game.Safes().Length > 0, 10));
             // Eleven rolls at 100 percent ask for eleven; MaxSafes keeps three.
             Assert.True(Fresh.Logged("requested=3"));
@@ -35,7 +33,7 @@ namespace IndustrialGoldSafe.Tests
             foreach (NetworkObject safe in safes)
             {
                 Assert.All(safes.Where(other => other != safe), other => Assert.True(Vector3.Distance(other.transform.position, safe.transform.position) >= settings.MinSafeSeparation.Value));
-                SafeRewardPlan plan = SafeRewardPlan.Create(Seed, safe.NetworkObjectId, settings.MinGold.Value, settings.MaxGold.Value, settings.RewardCountWeights.Value,
+                SafeRewardPlan plan = SafeRewardPlan.Create(Fresh.Seed, safe.NetworkObjectId, settings.MinGold.Value, settings.MaxGold.Value, settings.RewardCountWeights.Value,
                     settings.RewardLinkedQte.Value, settings.ExtraQteSteps.Value, settings.Steps.Value);
                 Assert.Equal(plan.RequiredSteps, Game.State(safe.NetworkObjectId).RequiredSteps);
             }
@@ -47,12 +45,12 @@ namespace IndustrialGoldSafe.Tests
         static void SkipAndDespawn()
         {
             Fresh.Start();
-            Game.Land(Seed, "B", facility: false);
+            Game.Land(Fresh.Seed, "B", facility: false);
             Game.Steps(3);
             Assert.Empty(Game.Safes());
             Assert.True(Fresh.Logged("Safe generation skipped: this destination has no explorable facility."));
             Game.ReturnToShip();
-            Game.Land(Seed, "B");
+            Game.Land(Fresh.Seed, "B");
             Assert.True(Game.StepUntil(() => Game.Safes().Length == 3, 10));
             Game.ReturnToShip();
             Assert.Empty(Game.Safes());
@@ -64,7 +62,7 @@ namespace IndustrialGoldSafe.Tests
         static void EntranceTest()
         {
             Fresh.Start("[1.刷新]", "TestSpawnNearEntrance = true");
-            Game.Land(Seed, "B");
+            Game.Land(Fresh.Seed, "B");
             Assert.True(Game.StepUntil(() => Game.Safes().Length > 0, 10));
             Game.Steps(3);
             NetworkObject safe = Assert.Single(Game.Safes());

@@ -11,17 +11,6 @@ namespace IndustrialGoldSafe.Tests
     /// <summary>Job 7, the gold rewards, and job 8, the decoder from drop to install to opening.</summary>
     public class RewardAndDecoderTests
     {
-        const int Seed = 4600;
-
-        static NetworkObject[] Land(params string[] config)
-        {
-            Fresh.Start(config);
-            Game.Land(Seed, "B");
-            Assert.True(Game.StepUntil(() => Game.Safes().Length > 0, 10));
-            Game.Steps(.2);
-            return Game.Safes().OrderBy(safe => Vector3.Distance(safe.transform.position, Game.Local.transform.position)).ToArray();
-        }
-
         static PhysicsProp[] Lying(System.Func<Item, bool> kind, NetworkObject near) => UnityEngine.Object.FindObjectsOfType<PhysicsProp>()
             .Where(prop => kind(prop.itemProperties) && !prop.isHeld && Vector3.Distance(prop.transform.position, near.transform.position) < 2.5f).ToArray();
 
@@ -34,7 +23,7 @@ namespace IndustrialGoldSafe.Tests
 
         static void Rewards()
         {
-            NetworkObject safe = Land("[2.开锁]", "JamChancePercent = 0", "[3.奖励]", "ExcludedGoldIDs = GoldBar, goldcoin", "RewardValueMultiplier = 3")[0];
+            NetworkObject safe = Fresh.Land("[2.开锁]", "JamChancePercent = 0", "[3.奖励]", "ExcludedGoldIDs = GoldBar, goldcoin", "RewardValueMultiplier = 3")[0];
             RoundManager.Instance.scrapValueMultiplier = .5f;
             ulong id = safe.NetworkObjectId;
             Assert.True(Game.Interact(safe));
@@ -43,7 +32,7 @@ namespace IndustrialGoldSafe.Tests
             Assert.Empty(Lying(Gold, safe));
             Game.Steps(.7);
             SafeSettings settings = SafePlugin.Settings;
-            SafeRewardPlan plan = SafeRewardPlan.Create(Seed, id, settings.MinGold.Value, settings.MaxGold.Value, settings.RewardCountWeights.Value,
+            SafeRewardPlan plan = SafeRewardPlan.Create(Fresh.Seed, id, settings.MinGold.Value, settings.MaxGold.Value, settings.RewardCountWeights.Value,
                 settings.RewardLinkedQte.Value, settings.ExtraQteSteps.Value, settings.Steps.Value);
             PhysicsProp[] gold = Lying(Gold, safe);
             Assert.Equal(plan.Count, gold.Length);
@@ -61,7 +50,7 @@ namespace IndustrialGoldSafe.Tests
 
         static void Install()
         {
-            NetworkObject[] safes = Land("[2.开锁]", "JamChancePercent = 100", "[5.破解器]", "TestSpawnDecoderBesideSafe = true", "DecoderDurationSeconds = 2");
+            NetworkObject[] safes = Fresh.Land("[2.开锁]", "JamChancePercent = 100", "[5.破解器]", "TestSpawnDecoderBesideSafe = true", "DecoderDurationSeconds = 2");
             NetworkObject jammed = safes[0], locked = safes[1];
             ulong id = jammed.NetworkObjectId;
             Assert.True(Game.Interact(jammed));
@@ -102,13 +91,13 @@ namespace IndustrialGoldSafe.Tests
 
         static void Drop()
         {
-            NetworkObject[] safes = Land("[2.开锁]", "JamChancePercent = 0", "[5.破解器]", "DecoderDropChancePercent = 50");
+            NetworkObject[] safes = Fresh.Land("[2.开锁]", "JamChancePercent = 0", "[5.破解器]", "DecoderDropChancePercent = 50");
             foreach (NetworkObject safe in safes.Take(2))
             {
                 Assert.True(Game.Interact(safe));
                 Assert.True(Game.OpenWithDial(safe.NetworkObjectId));
                 Game.Steps(1.2);
-                Assert.Equal(SafeDecoderDrop.Roll(Seed, safe.NetworkObjectId, 50), Lying(Decoder, safe).Length == 1);
+                Assert.Equal(SafeDecoderDrop.Roll(Fresh.Seed, safe.NetworkObjectId, 50), Lying(Decoder, safe).Length == 1);
             }
         }
     }

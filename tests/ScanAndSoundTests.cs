@@ -15,23 +15,12 @@ namespace IndustrialGoldSafe.Tests
     /// <summary>Job 10, scan colours, and job 11, the sounds.</summary>
     public class ScanAndSoundTests
     {
-        const int Seed = 4600;
-
-        static NetworkObject Nearest(params string[] config)
-        {
-            Fresh.Start(config);
-            Game.Land(Seed, "B");
-            Assert.True(Game.StepUntil(() => Game.Safes().Length > 0, 10));
-            Game.Steps(.2);
-            return Game.Safes().OrderBy(safe => Vector3.Distance(safe.transform.position, Game.Local.transform.position)).First();
-        }
-
         [Fact]
         public void SafesAndDecodersScanInTheSafeColourOtherNodesInTheirOwn() => Fresh.Run(typeof(ScanAndSoundTests), nameof(Scan));
 
         static void Scan()
         {
-            NetworkObject safe = Nearest("[5.破解器]", "TestSpawnDecoderBesideSafe = true");
+            NetworkObject safe = Fresh.Land("[5.破解器]", "TestSpawnDecoderBesideSafe = true")[0];
             Game.WalkTo(safe.transform.position + safe.transform.forward * 2);
             Dictionary<string, int> colours = Game.Scan();
             Assert.Equal(2, colours["Industrial safe"]);
@@ -44,7 +33,7 @@ namespace IndustrialGoldSafe.Tests
 
         static void Sounds()
         {
-            NetworkObject safe = Nearest("[2.开锁]", "JamChancePercent = 0", "[4.声音]", "AudioVolume = 0.5");
+            NetworkObject safe = Fresh.Land("[2.开锁]", "JamChancePercent = 0", "[4.声音]", "AudioVolume = 0.5")[0];
             Assert.True(Game.Interact(safe));
             Assert.True(Game.OpenWithDial(safe.NetworkObjectId));
             Game.Steps(.5);
@@ -78,7 +67,7 @@ namespace IndustrialGoldSafe.Tests
 
         static void BadRecording()
         {
-            NetworkObject safe = Nearest("[2.开锁]", "JamChancePercent = 100");
+            NetworkObject safe = Fresh.Land("[2.开锁]", "JamChancePercent = 100")[0];
             Assert.True(Game.Interact(safe));
             Assert.True(Game.PressDial(safe.NetworkObjectId, false));
             Game.Step();

@@ -16,7 +16,7 @@ namespace IndustrialGoldSafe.Tests
         static void Shutdown()
         {
             Fresh.Start();
-            Game.Land(4600, "B");
+            Game.Land(Fresh.Seed, "B");
             Assert.True(Game.StepUntil(() => Game.Safes().Length == 3, 10));
             ulong id = Game.Safes()[0].NetworkObjectId;
             NetworkManager.Singleton.Shutdown();
