@@ -118,10 +118,9 @@ namespace UnityEngine
 
         static IEnumerable<BoxCollider> Colliders(int layerMask, QueryTriggerInteraction triggers)
         {
-            BoxCollider.boxes.RemoveAll(b => b.destroyed);
-            foreach (BoxCollider box in BoxCollider.boxes.ToArray())
+            foreach (BoxCollider box in BoxCollider.boxes)
             {
-                if (!box.enabled || !box.gameObject.activeInHierarchy || (layerMask & (1 << box.gameObject.layer)) == 0 || box.isTrigger && triggers == QueryTriggerInteraction.Ignore) continue;
+                if (box.destroyed || !box.enabled || !box.gameObject.activeInHierarchy || (layerMask & (1 << box.gameObject.layer)) == 0 || box.isTrigger && triggers == QueryTriggerInteraction.Ignore) continue;
                 yield return box;
             }
         }

@@ -75,7 +75,9 @@ namespace UnityEngine
                 else if (target is Component component) component.DestroyNow();
                 else target.destroyed = true;
             }
-            if (any) all.RemoveAll(o => o.destroyed);
+            if (!any) return;
+            all.RemoveAll(o => o.destroyed);
+            BoxCollider.boxes.RemoveAll(b => b.destroyed);
         }
 
         public static bool operator ==(Object x, Object y)
