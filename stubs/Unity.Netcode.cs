@@ -343,7 +343,7 @@ namespace Unity.Netcode
 
     public class NetworkBehaviour : MonoBehaviour
     {
-        internal enum __RpcExecStage { Send = 0, Execute = 1 }
+        internal enum __RpcExecStage { None = 0, Server = 1, Client = 2 }
         [NonSerialized] internal __RpcExecStage __rpc_exec_stage;
 
         public NetworkObject NetworkObject => GetComponent<NetworkObject>();
@@ -356,7 +356,7 @@ namespace Unity.Netcode
         /// </summary>
         internal bool SendClientRpc(string method, params object[] args)
         {
-            if (__rpc_exec_stage == __RpcExecStage.Execute) return false;
+            if (__rpc_exec_stage == __RpcExecStage.Client) return false;
             NetworkManager manager = NetworkManager.Singleton;
             if (manager == null || !manager.IsServer || !manager.IsListening) return true;
             manager.SendRpc(GetType().FullName, method, args);
@@ -366,14 +366,14 @@ namespace Unity.Netcode
 
         internal void Execute(string method, object[] args)
         {
-            __rpc_exec_stage = __RpcExecStage.Execute;
+            __rpc_exec_stage = __RpcExecStage.Client;
             try
             {
                 GetType().GetMethod(method).Invoke(this, args);
             }
             finally
             {
-                __rpc_exec_stage = __RpcExecStage.Send;
+                __rpc_exec_stage = __RpcExecStage.None;
             }
         }
     }

@@ -13,13 +13,14 @@ namespace IndustrialGoldSafe.Runtime
     internal static class SafeRpcExecution
     {
         // NetworkBehaviour.__rpc_exec_stage is private, but this access is only read by the local
-        // instance invoked inside its ClientRpc. The value 1 is the stage used by receive handlers.
+        // instance invoked inside its ClientRpc. The value 2 is the Client stage that ClientRpc
+        // receive handlers set.
         static readonly System.Reflection.FieldInfo Stage = AccessTools.Field(typeof(NetworkBehaviour), "__rpc_exec_stage");
         internal static bool IsReceiving(NetworkBehaviour instance)
         {
             // If the private field is missing, this returns false, so every patch that depends on
             // it turns into a no-op instead of throwing.
-            return Stage != null && Convert.ToInt32(Stage.GetValue(instance)) == 1;
+            return Stage != null && Convert.ToInt32(Stage.GetValue(instance)) == 2;
         }
     }
 

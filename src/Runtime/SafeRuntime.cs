@@ -23,12 +23,12 @@ namespace IndustrialGoldSafe.Runtime {
 
         void Awake() {
             Log = Logger;
-            Harmony harmony = null;
+            Harmony harmony = null; AssetBundle assets = null;
             try {
                 Settings = new SafeSettings(new ConfigFile(Path.Combine(Paths.ConfigPath, "IndustrialGoldSafe.cfg"), true));
                 SafeAudio.Volume = Settings.AudioVolume.Value;
                 Settings.AudioVolume.SettingChanged += (_, __) => SafeAudio.Volume = Settings.AudioVolume.Value;
-                var assets = AssetBundle.LoadFromFile(Path.Combine(Path.GetDirectoryName(Info.Location), "industrialgoldsafe_assets"));
+                assets = AssetBundle.LoadFromFile(Path.Combine(Path.GetDirectoryName(Info.Location), "industrialgoldsafe_assets"));
                 if (!assets) throw new FileNotFoundException("Missing industrialgoldsafe_assets next to IndustrialGoldSafe.dll.");
                 Prefab = SafeView.BuildPrefab(assets);
                 DecoderItems.Initialize(Path.GetDirectoryName(Info.Location));
@@ -42,6 +42,8 @@ namespace IndustrialGoldSafe.Runtime {
                 // capabilities active, then disable the plugin.
                 try { SafeRuntimeHost.Shutdown(); } catch (Exception rollback) { Log.LogError("Safe runtime rollback failed: " + rollback); }
                 try { harmony?.UnpatchSelf(); } catch (Exception rollback) { Log.LogError("Harmony rollback failed: " + rollback); }
+                // The runtime host unloads the bundle only once it holds it.
+                if (assets) assets.Unload(false);
                 SafeRuntimeCapabilities.Reset();
                 Log.LogError("IndustrialGoldSafe could not initialize: " + e);
                 enabled = false;
