@@ -7,7 +7,6 @@ using IndustrialGoldSafe.Core;
 using HarmonyX = HarmonyLib.Harmony;
 using HarmonyLib;
 using LethalLib.Modules;
-using LethalLib.Modules;
 using UnityEngine;
 using System;
 using System.IO;
