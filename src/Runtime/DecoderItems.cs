@@ -321,7 +321,7 @@ internal static class DecoderItems
             }
             // Each slot reference removed lowers the weight by the decoder weight above the base
             // of 1, clamped to 1 through 10. With weight 1.0380952 that is about 0.038 per slot.
-            if (removed) player.carryWeight = Mathf.Clamp(player.carryWeight - Mathf.Max(0.0f, Definition.weight - 1.0f), 1.0f, 10.0f);
+            if (removed) player.carryWeight = Mathf.Clamp(player.carryWeight - Mathf.Max(0.0f, Definition.weight - 1.0f), DecoderWeight.MinimumWeight, DecoderWeight.MaximumWeight);
         }
     }
 

@@ -1051,7 +1051,7 @@ namespace IndustrialGoldSafe.Runtime
             if (kind > 3) { Reject("event-kind", sender, received, 26); return; }
             // 171 for state, 38 for a reward and 34 for statistics. These must stay in step with
             // SendState, SendReward and SendStatistics.
-            byte expectedLength = kind == 1 ? (byte)171 : kind == 2 ? (byte)38 : (byte)34;
+            int expectedLength = kind == 1 ? 171 : kind == 2 ? 38 : 34;
             if (kind == 1 && received != expectedLength || kind == 2 && received != expectedLength
                 || kind == 3 && received != expectedLength)
             { Reject("event-payload", sender, received, expectedLength); return; }
@@ -1126,7 +1126,7 @@ namespace IndustrialGoldSafe.Runtime
         /// </summary>
         private static bool Valid(SafeSnapshot s)
         {
-            if ((byte)s.Mode > 4) return false;
+            if (s.Mode > SafeMode.Decoding) return false;
             if (s.Revision <= 0) return false;
             if (s.RequiredSteps < 1 || s.RequiredSteps > 30) return false;
             if (s.Step < 0 || s.Step > s.RequiredSteps) return false;

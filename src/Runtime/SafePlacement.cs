@@ -520,7 +520,7 @@ namespace IndustrialGoldSafe.Runtime
             // The downward ray starts 1.25m above the point and reaches 2.5m, covering about 1.25m
             // either side. The floor must be nearly level (within about 11 degrees) and at most
             // 0.5m from the sampled height.
-            if (!Physics.Raycast(p + Vector3.up * 1.25f, Vector3.down, out floorHit, HardExitClearance, mask, QueryTriggerInteraction.Ignore) || Vector3.Dot(floorHit.normal, Vector3.up) < 0.98f || Math.Abs(floorHit.point.y - p.y) > 0.5f || !InteriorFloor(floorHit.collider, dungeonRoot))
+            if (!Physics.Raycast(p + Vector3.up * 1.25f, Vector3.down, out floorHit, 2.5f, mask, QueryTriggerInteraction.Ignore) || Vector3.Dot(floorHit.normal, Vector3.up) < 0.98f || Math.Abs(floorHit.point.y - p.y) > 0.5f || !InteriorFloor(floorHit.collider, dungeonRoot))
             {
                 return false;
             }

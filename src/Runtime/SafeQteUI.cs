@@ -125,7 +125,7 @@ namespace IndustrialGoldSafe.Runtime
             double age = InputState.currentTime - context.time;
             // Presses whose event time is more than 100 ms old, or that lie in the future beyond 5
             // ms of skew, are dropped rather than back-dated.
-            if (!QteMath.IsFinite(age) || age < -.005 || age > .1) return;
+            if (!QteMath.IsFinite(age) || age < -.005 || age > QteInputHistory.MaximumInputAgeSeconds) return;
             consumedInputFrame = Time.frameCount;
             // The queue is limited to 8 presses per frame. The press time is moved back by the
             // input age into realtime, and negative ages count as 0.
@@ -258,7 +258,7 @@ namespace IndustrialGoldSafe.Runtime
             // The scale is relative to 1280x720 and then doubled. For example, at 1920x1080 the
             // scale is 3, giving a 384x432 rect.
             float scale = Mathf.Min(Screen.width / 1280f, Screen.height / 720f) * 2;
-            Rect r = new Rect(Screen.width * .5f - 64 * scale, Screen.height * .65f - 60 * scale, 128 * scale, 144 * scale);
+            Rect r = new Rect(Screen.width * .5f - 64 * scale, Screen.height * .65f - 60 * scale, SafeDialRaster.LogicalWidth * scale, SafeDialRaster.LogicalHeight * scale);
             Color oldColor = GUI.color;
             GUI.color = Color.white;
             GUI.DrawTexture(r, dial);

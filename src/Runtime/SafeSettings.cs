@@ -100,7 +100,7 @@ namespace IndustrialGoldSafe.Runtime
                 "每个保险箱最少奖励几件黄金废料。默认1；缩小范围后各件数权重会重新归一化。", 1, 5);
             MaxGold = Bind(file, "3.奖励", "MaximumGoldItems", 5,
                 "每个保险箱最多奖励几件；自动不低于最小件数，最高5件。", 1, 5);
-            RewardCountWeights = file.Bind("3.奖励", "RewardCountWeights", "70,20,6,3,1",
+            RewardCountWeights = file.Bind("3.奖励", "RewardCountWeights", GoldRewardCount.DefaultWeights,
                 "奖励1、2、3、4、5件的权重，用英文逗号分隔。默认分别为70%、20%、6%、3%、1%。只在最少/最多件数范围内抽取并归一化；无效或全为0时回退默认权重。仅房主设置生效。");
             ValueMultiplier = Bind(file, "3.奖励", "RewardValueMultiplier", 1f,
                 "仅保险箱奖励的价值倍率；1=沿用 GoldScrapLite 与地图价值设置。", .01f, 100f);
