@@ -909,8 +909,7 @@ namespace IndustrialGoldSafe.Runtime
         {
             writer.WriteValueSafe(Protocol);
             writer.WriteValueSafe(kind);
-            ulong hello = peers[peer];
-            writer.WriteValueSafe(hello);
+            writer.WriteValueSafe(peers[peer]);
             writer.WriteValueSafe(serverNonce);
             writer.WriteValueSafe(levelNonce);
         }

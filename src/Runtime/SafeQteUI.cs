@@ -209,10 +209,10 @@ namespace IndustrialGoldSafe.Runtime
         void SubmitPress(double pressTime, double processingTime)
         {
             SafeSnapshot frame;
-            double encoded;
+            double inputTime;
             // The captured frame is the dial state the player actually saw at pressTime, not the
             // current one. If no such frame exists the press is dropped.
-            if (cancelled || pending || active == null || !frames.TryCapture(active, pressTime, processingTime, out frame, out encoded))
+            if (cancelled || pending || active == null || !frames.TryCapture(active, pressTime, processingTime, out frame, out inputTime))
             {
                 return;
             }
@@ -223,19 +223,19 @@ namespace IndustrialGoldSafe.Runtime
             pendingSince = processingTime;
             // On a predicted hit the dial continues from the pointer at the press time with the
             // next period. The deadline keeps the same offset from the step start.
-            if (QteMath.IsHit(encoded, frame))
+            if (QteMath.IsHit(inputTime, frame))
             {
                 predicted = frame.Copy();
-                predicted.PhaseAtStart = QteMath.Pointer(encoded, frame);
-                predicted.StepStartTime = encoded;
+                predicted.PhaseAtStart = QteMath.Pointer(inputTime, frame);
+                predicted.StepStartTime = inputTime;
                 predicted.PeriodSeconds = frame.NextPeriodSeconds;
                 predicted.Step = Math.Min(frame.RequiredSteps, frame.Step + 1);
-                predicted.Deadline = encoded + frame.Deadline - frame.StepStartTime;
+                predicted.Deadline = inputTime + frame.Deadline - frame.StepStartTime;
             }
             frames.Clear();
             // The request is sent even when a miss is predicted, because the server decides the
             // outcome.
-            SafeNetworking.RequestHit(frame.SafeId, frame.AttemptToken, frame.Step, encoded);
+            SafeNetworking.RequestHit(frame.SafeId, frame.AttemptToken, frame.Step, inputTime);
         }
 
         void OnGUI()
