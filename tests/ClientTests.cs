@@ -9,7 +9,7 @@ using Xunit;
 
 namespace IndustrialGoldSafe.Tests
 {
-    /// <summary>Job 9: a joined client, its commands, what the host sends it, and the messages it refuses.</summary>
+    /// <summary>A joined client, its commands, what the host sends it, and the messages it refuses.</summary>
     public class ClientTests
     {
         // Client side: how often each reward value was raised, and the last state event received.

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace IndustrialGoldSafe.Tests
 {
-    /// <summary>Job 5, unlocking with the dial and the operator's lock, and job 6, cancelling with Escape.</summary>
+    /// <summary>Unlocking with the dial and the operator's lock, and cancelling with Escape.</summary>
     public class DialTests
     {
         // In the peer: the local player at the nearest safe, its dial running.

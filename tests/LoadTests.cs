@@ -11,7 +11,7 @@ using Xunit;
 
 namespace IndustrialGoldSafe.Tests
 {
-    /// <summary>Job 1, the load, and job 2, the settings.</summary>
+    /// <summary>The load and the settings.</summary>
     public class LoadTests
     {
         [Fact]

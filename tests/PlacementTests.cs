@@ -8,7 +8,7 @@ using Xunit;
 
 namespace IndustrialGoldSafe.Tests
 {
-    /// <summary>Job 3, safes placed when a level loads, and job 4, the entrance test placement.</summary>
+    /// <summary>Safes placed when a level loads, and the entrance test placement.</summary>
     public class PlacementTests
     {
         static Vector3 Entrance => RoundManager.FindMainEntranceScript(false).entrancePoint.position;

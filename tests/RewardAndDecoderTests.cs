@@ -8,7 +8,7 @@ using Xunit;
 
 namespace IndustrialGoldSafe.Tests
 {
-    /// <summary>Job 7, the gold rewards, and job 8, the decoder from drop to install to opening.</summary>
+    /// <summary>The gold rewards, and the decoder from drop to install to opening.</summary>
     public class RewardAndDecoderTests
     {
         static PhysicsProp[] Lying(System.Func<Item, bool> kind, NetworkObject near) => UnityEngine.Object.FindObjectsOfType<PhysicsProp>()

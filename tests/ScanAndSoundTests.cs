@@ -12,7 +12,7 @@ using Xunit;
 
 namespace IndustrialGoldSafe.Tests
 {
-    /// <summary>Job 10, scan colours, and job 11, the sounds.</summary>
+    /// <summary>Scan colours and the sounds.</summary>
     public class ScanAndSoundTests
     {
         [Fact]

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace IndustrialGoldSafe.Tests
 {
-    /// <summary>Job 12: the session's end, a lost runtime, and quitting.</summary>
+    /// <summary>The session's end, a lost runtime, and quitting.</summary>
     public class SessionTests
     {
         [Fact]
